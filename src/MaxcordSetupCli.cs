@@ -215,8 +215,8 @@ static class MaxcordSetupCli
         {
             return string.Join(",", angebotenKeys);
         }
-        string gross = eingabe.ToLowerInvariant();
-        if (gross == "a" || gross == "alle" || gross == "all" || gross == "*")
+        string klein = eingabe.ToLowerInvariant();
+        if (klein == "a" || klein == "alle" || klein == "all" || klein == "*")
         {
             return string.Join(",", angebotenKeys);
         }
