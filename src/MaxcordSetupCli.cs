@@ -428,9 +428,9 @@ static class MaxcordSetupCli
         // Nebengelegte Dateien im Installer-Ordner suchen.
         string exePfad = Process.GetCurrentProcess().MainModule.FileName;
         string exeOrdner = Path.GetDirectoryName(exePfad);
-        string maschinenteil = Path.Combine(exeOrdner, "install-engine.ps1");
-        string konfigTeil = Path.Combine(exeOrdner, "update-config.json");
-        if (!File.Exists(maschinenteil))
+        string enginePfad = Path.Combine(exeOrdner, "install-engine.ps1");
+        string konfigPfad = Path.Combine(exeOrdner, "update-config.json");
+        if (!File.Exists(enginePfad))
         {
             Console.Error.WriteLine(SidecarFehltText("install-engine.ps1"));
             Pause(args);
@@ -438,7 +438,7 @@ static class MaxcordSetupCli
         }
         // Only a developer run or an uninstall may proceed without the config file. -ConfigDatei
         // is then left off.
-        if (!File.Exists(konfigTeil))
+        if (!File.Exists(konfigPfad))
         {
             // -DevPfad (Entwicklerlauf aus dem Repo) darf ohne Konfigurationsdatei starten.
             if (!HatFlag(args, "-DevPfad") && !rueckgaengig)
@@ -447,14 +447,14 @@ static class MaxcordSetupCli
                 Pause(args);
                 return 1;
             }
-            konfigTeil = null;
+            konfigPfad = null;
         }
 
         StringBuilder psArgs = new StringBuilder();
-        psArgs.Append("-NoProfile -ExecutionPolicy Bypass -File ").Append(Quote(maschinenteil));
-        if (konfigTeil != null)
+        psArgs.Append("-NoProfile -ExecutionPolicy Bypass -File ").Append(Quote(enginePfad));
+        if (konfigPfad != null)
         {
-            psArgs.Append(" -ConfigDatei ").Append(Quote(konfigTeil));
+            psArgs.Append(" -ConfigDatei ").Append(Quote(konfigPfad));
         }
         // Remaining arguments are passed on individually quoted, including a user-given -Zweige
         // and its value. In that case gewaehlteZweige is null, so the list is never passed twice.
